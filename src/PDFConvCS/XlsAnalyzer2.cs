@@ -13,6 +13,18 @@ namespace PELBEZA.GI.readPDF
 {
     public partial class XlsAnalyzer2
     {
+        public void 明細表被集計明細処理(List<HyodaiRecordData> lstHyodaiRecord, List<MeisaiRecordData> lstMeisaiRecord, NewCompareString wcondition, DllController controler)
+        {
+            string 発注機関 = wcondition.GetItem("発注機関", "");
+            foreach (HyodaiRecordData hyodai in lstHyodaiRecord)
+            {
+                if (発注機関 == "神奈川県県土整備")
+                    明細表被集計明細処理_神奈川県県土整備(hyodai, lstMeisaiRecord, wcondition, controler);
+                else if (発注機関 == "横浜市")
+                    明細表被集計明細処理_横浜市(hyodai, lstMeisaiRecord, wcondition, controler);
+            }
+        }
+
         private void 明細表被集計明細処理_神奈川県県土整備(HyodaiRecordData TaisyoHyodaiRecord, List<MeisaiRecordData> lstMeisaiRecord, NewCompareString wcondition, DllController controler)
         {
             List<MeisaiRecordData> targetList = null;
