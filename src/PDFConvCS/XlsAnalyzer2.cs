@@ -98,7 +98,7 @@ namespace PELBEZA.GI.readPDF
                                 coef = 0m;
                             else if (Versioned.IsNumeric(coefText))
                                 coef = Conversions.ToDecimal(coefText);
-                            else if (meisai.GetPropertyValue(coefText.Trim()).EndsWith("%"))
+                            else if (coefText.Trim().EndsWith("%"))
                                 coef = Conversions.ToDecimal(coefText.Trim().TrimEnd('%')) / 100m;
                             else
                                 coef = 0m;
@@ -311,7 +311,7 @@ namespace PELBEZA.GI.readPDF
                                 coef = 0m;
                             else if (Versioned.IsNumeric(coefText))
                                 coef = Conversions.ToDecimal(coefText);
-                            else if (meisai.GetPropertyValue(coefText.Trim()).EndsWith("%"))
+                            else if (coefText.Trim().EndsWith("%"))
                                 coef = Conversions.ToDecimal(coefText.Trim().TrimEnd('%')) / 100m;
                             else
                                 coef = 0m;

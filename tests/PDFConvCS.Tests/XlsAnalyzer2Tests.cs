@@ -83,6 +83,16 @@ namespace PDFConvCS.Tests
         }
 
         [Theory]
+        [InlineData("神奈川県県土整備")]
+        [InlineData("横浜市")]
+        public void 百分率の集計係数は百で割る(string 発注機関)
+        {
+            List<MeisaiRecordData> records = Run("発注機関=" + 発注機関, "1\t1\tA001\t[1]", "1\t2\tZS3000004\t\t[1]\t率\t3%");
+
+            Assert.Equal(0.03m, records[1].集計係数);
+        }
+
+        [Theory]
         [InlineData("神奈川県県土整備", "", 0.05)]
         [InlineData("横浜市", "", 0.05)]
         [InlineData("神奈川県県土整備", "諸雑費コード=,ZS3000004[名称]諸雑費(まるめ)", 0)]
