@@ -293,7 +293,6 @@ namespace PELBEZA.GI.readPDF
                                 !string.IsNullOrWhiteSpace(roundWord) && meisai.集計処理方法.Contains(roundWord))
                             {
                                 if (f > maxIndex) maxIndex = f;
-                                else continue;
 
                                 counter++;
                                 meisai.set_被集計対象処理区分(counter, "");
@@ -376,7 +375,9 @@ namespace PELBEZA.GI.readPDF
                                         counter++;
                                         meisai.set_被集計対象処理区分(counter, "");
                                         MarkProcessed(meisai, f);
+                                        if (usedIndex[f]) AddToGroup(f, meisai);
                                         if (f > maxIndex) maxIndex = f;
+                                        usedIndex[f] = true;
                                         break;
                                 }
                             }

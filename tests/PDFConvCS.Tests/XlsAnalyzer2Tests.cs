@@ -56,6 +56,17 @@ namespace PDFConvCS.Tests
             Assert.False(hyodai.Has被集計設定子明細);
         }
 
+        [Theory]
+        [InlineData("", "まるめ")]
+        [InlineData("[1]", "率")]
+        public void 横浜市で同じ番号の後の集計明細は組にまとめる(string 集計明細データ, string 集計処理方法)
+        {
+            string 集計明細 = "\tC001\t\t" + 集計明細データ + "\t" + 集計処理方法 + "\t0.1";
+            List<MeisaiRecordData> records = Run("発注機関=横浜市\n", "1\t1\tA001\t[1]", "1\t2" + 集計明細, "1\t3\tA002\t[2]", "1\t4" + 集計明細);
+
+            Assert.Equal(new[] { "1+", "", "", "" }, Marks(records));
+        }
+
         [Fact]
         public void 発注機関がどちらでもなければ明細はそのまま()
         {
